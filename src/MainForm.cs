@@ -410,8 +410,11 @@ namespace GALDARA.MSTS.Archibald
                 Value value = (Value) node.Tag;
                 ValueList list = (ValueList) parent.Tag;
 
-                // Move the token in the file.
+                // Move the token in the file; the first child can't go up, nor the last down.
                 int index = list.IndexOf( value );
+                if ( index + step < 0 || index + step >= list.Count ) {
+                    return;
+                }
                 list.RemoveAt( index );
                 list.Insert( index + step, value );
 
@@ -670,11 +673,12 @@ namespace GALDARA.MSTS.Archibald
 					ColorNode( node );
 			}
 			catch {
-				statusBar.Text = "Can't parse string!";
-				// Restoring the text raises TextChanged again with the old, parseable text. The
-				// caret is then put at the end.
+				// Restoring the text raises TextChanged again with the old, parseable text, which
+				// clears the status bar, so the message is set after it. The caret is then put at
+				// the end.
 				tb.Text = value.ToString();
 				tb.SelectionStart = tb.Text.Length;
+				statusBar.Text = "Can't parse string!";
 			}
         }
 
