@@ -53,7 +53,7 @@ namespace GALDARA.MSTS.Tokens
     /// <summary>
     /// A value that holds an ordered list of values.
     /// </summary>
-    public class ValueList : Value, IEnumerable
+    public abstract class ValueList : Value, IEnumerable
     {
         internal List<Value> items = new List<Value>();
 
@@ -65,12 +65,6 @@ namespace GALDARA.MSTS.Tokens
         public int Count
         {
             get { return items.Count; }
-        }
-
-        public override object Val
-        {
-            get { return null; }
-            set { }
         }
 
         public override bool IsValid
