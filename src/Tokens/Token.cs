@@ -1,5 +1,6 @@
 namespace GALDARA.MSTS.Tokens
 {
+    using System;
     using System.IO;
     using System.Text;
 
@@ -261,7 +262,7 @@ namespace GALDARA.MSTS.Tokens
 
         internal override int Id
         {
-            get { return raw is byte[] ? ((byte[]) raw)[ 0 ] + 256 * ((byte[]) raw)[ 1 ] : -1; }
+            get { return raw is byte[] ? BitConverter.ToUInt16( (byte[]) raw, 0 ) : -1; }
         }
 
         /// <summary>
