@@ -196,6 +196,9 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void SaveFile()
         {
+            if ( tokenFile == null )
+                return;
+
             saveFileDialog.FileName = fileName;
             
             if ( DialogResult.OK == saveFileDialog.ShowDialog() ) {
@@ -210,6 +213,9 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void UpdateTree()
         {
+            if ( tokenFile == null )
+                return;
+
             // The progress maximum counts every nested list. AddChildren steps once per list it
             // meets.
             StartStatusBar( CountChildrenNodes( (ValueList) tokenFile ) );
@@ -370,6 +376,16 @@ namespace GALDARA.MSTS.Archibald
                     node.EnsureVisible();
                     return true;
                 }
+
+                // The hidden child value of a compact single-child node is checked here too.
+                if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
+                    value = (Value) ((ValueList) (Token) value)[0];
+                    if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
+                        treeView.SelectedNode = node;
+                        node.EnsureVisible();
+                        return true;
+                    }
+                }
             }
 
             return false;
@@ -520,7 +536,7 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void EditCopy()
         {
-            if ( ActiveControl is TreeView ) {
+            if ( ActiveControl is TreeView && treeView.SelectedNode != null ) {
                 TreeView treeView = (TreeView) ActiveControl;
                 TreeNode node = treeView.SelectedNode;
                 // A copy is stored so that later edits to the tree do not change the clipboard
@@ -537,7 +553,7 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void EditCut()
         {
-            if ( ActiveControl is TreeView ) {
+            if ( ActiveControl is TreeView && treeView.SelectedNode != null ) {
                 TreeView treeView = (TreeView) ActiveControl;
                 TreeNode node = treeView.SelectedNode;
                 TreeNode parent = node.Parent;
@@ -565,7 +581,7 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void EditDelete()
         {
-            if ( ActiveControl is TreeView ) {
+            if ( ActiveControl is TreeView && treeView.SelectedNode != null ) {
                 TreeView treeView = (TreeView) ActiveControl;
                 TreeNode node = treeView.SelectedNode;
                 TreeNode parent = node.Parent;
@@ -581,10 +597,12 @@ namespace GALDARA.MSTS.Archibald
             }
             else if ( ActiveControl is TextBox ) {
                 TextBox tb = (TextBox) ActiveControl;
-                // Removes the selected text and keeps the caret where the selection began. For
-                // example, "abcdef" with start 2 and length 3 becomes "abf" with the caret at 2.
+                // Removes the selected text, or with no selection the character after the caret,
+                // and keeps the caret where the selection began. For example, "abcdef" with start
+                // 2 and length 3 becomes "abf" with the caret at 2.
                 int pos = tb.SelectionStart;
-                string save = tb.Text.Substring( 0, pos ) + tb.Text.Substring( pos + tb.SelectionLength );
+                int length = tb.SelectionLength == 0 && pos < tb.Text.Length ? 1 : tb.SelectionLength;
+                string save = tb.Text.Substring( 0, pos ) + tb.Text.Substring( pos + length );
                 tb.Text = save;
                 tb.SelectionStart = pos;
             }
@@ -595,7 +613,7 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void EditPaste()
         {
-            if ( ActiveControl is TreeView && xvalue != null ) {
+            if ( ActiveControl is TreeView && xvalue != null && treeView.SelectedNode != null ) {
                 TreeView treeView = (TreeView) ActiveControl;
                 // Copied again on each paste, so repeated pastes insert independent values.
                 Value val = xvalue.Copy();
@@ -1485,7 +1503,7 @@ namespace GALDARA.MSTS.Archibald
 
         private void MenuFirstErrorClick(object sender, System.EventArgs e)
         {
-            if ( ! SelectNode( treeView.Nodes[ 0 ], 1 ) ) {
+            if ( treeView.Nodes.Count == 0 || ! SelectNode( treeView.Nodes[ 0 ], 1 ) ) {
                 statusBar.Text = "No nodes found!";
             }
         }
@@ -1496,6 +1514,8 @@ namespace GALDARA.MSTS.Archibald
             // descendant of its previous sibling, or, when there is no previous sibling, its
             // parent.
             TreeNode node = treeView.SelectedNode;
+            if ( node == null )
+                return;
             if ( node.PrevNode != null ) {
                 node = node.PrevNode;
                 while ( node.Nodes.Count > 0 )
@@ -1538,6 +1558,8 @@ namespace GALDARA.MSTS.Archibald
             // Walks forwards in pre-order. After a node comes its first child; failing that, the
             // next sibling of the nearest ancestor that has one. Null means the end of the tree.
             TreeNode node = treeView.SelectedNode;
+            if ( node == null )
+                return;
             if ( node.Nodes.Count > 0 )
                 node = node.Nodes[ 0 ];
             else {
@@ -1579,7 +1601,7 @@ namespace GALDARA.MSTS.Archibald
 
         private void MenuLastErrorClick(object sender, System.EventArgs e)
         {
-            if ( ! SelectNode( treeView.Nodes[ 0 ], -1 ) ) {
+            if ( treeView.Nodes.Count == 0 || ! SelectNode( treeView.Nodes[ 0 ], -1 ) ) {
                 statusBar.Text = "No nodes found!";
             }
         }
@@ -1696,6 +1718,9 @@ namespace GALDARA.MSTS.Archibald
 
         private void MenuFindClick(object sender, EventArgs e)
         {
+            if ( tokenFile == null )
+                return;
+
             SearchDialog searchDialog = new SearchDialog( tokenFile );
             if ( DialogResult.OK == searchDialog.ShowDialog() ) {
                 if ( searchDialog.count > 0 ) {

@@ -124,7 +124,7 @@ Tr_RouteFile (
         /// <summary>
         /// Act on the next modal dialog once it is open.
         /// </summary>
-        private static void OnDialog( Action<Form> act )
+        private static Timer OnDialog( Action<Form> act )
         {
             Timer timer = new Timer();
             timer.Interval = 100;
@@ -136,6 +136,7 @@ Tr_RouteFile (
                 }
             };
             timer.Start();
+            return timer;
         }
 
         private static void Accept( Form dialog )
@@ -151,6 +152,20 @@ Tr_RouteFile (
         [Fact]
         public void StartReadsTheCommandLineFileAndColoursTheTree()
         {
+            // With no file yet, the commands do nothing, and Save and Find show no dialog.
+            Start();
+            form.ActiveControl = Tree;
+            bool shown = false;
+            Timer timer = OnDialog( dialog => {
+                shown = true;
+                dialog.Close();
+            } );
+            foreach ( string menu in new[] { "menuSave", "menuRefresh", "menuCompactTree", "menuFind", "menuFirstError",
+                                              "menuNextError", "menuPreviousError", "menuLastError", "menuCut", "menuCopy", "menuDelete" } )
+                Click( menu );
+            timer.Dispose();
+            Assert.False( shown );
+
             string path = Write( dir, "a.w", World );
             Start( path );
             Assert.Equal( "Archibald - " + path, form.Text );
@@ -178,11 +193,14 @@ Tr_RouteFile (
         public void OpenOfAFileThatIsNoTokenFileShowsWhyAndClearsTheTree()
         {
             Start( Write( dir, "a.w", World ) );
+            form.ActiveControl = Tree;
+            Click( "menuCopy" );
             string path = Path.Combine( dir, "bad.w" );
             File.WriteAllText( path, "hello" );
             Call( "ReadFile", path );
             Assert.Equal( "Not an MSTS token file!", StatusText );
             Assert.Empty( Tree.Nodes );
+            Click( "menuPaste" );
         }
 
         [Fact]
@@ -370,6 +388,11 @@ Tr_RouteFile (
             Assert.Same( Node( 0, 4, 1 ), Tree.SelectedNode );
             Click( "menuNextError" );
             Assert.Equal( "No later nodes!", StatusText );
+
+            // In the compact tree, an error only in the hidden value of a one-value token.
+            Start( Write( dir, "b.w", Clean.Replace( "VDbIdCount ( 1 )", "VDbIdCount ( abc )" ) ) );
+            Click( "menuLastError" );
+            Assert.Same( Node( 0, 2 ), Tree.SelectedNode );
         }
 
         [Fact]
