@@ -343,49 +343,35 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private bool SelectNode( TreeNode node, int step )
         {
-            if ( step > 0 ) {
-                Value value = (Value) node.Tag;
-                if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
-                    treeView.SelectedNode = node;
-                    node.EnsureVisible();
-                    return true;
-                }
-
-                // A compact single-child node has no tree child of its own, so its hidden child
-                // value is checked here.
-                if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                    value = (Value) ((ValueList) (Token) value)[0];
-                    if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
-                        treeView.SelectedNode = node;
-                        node.EnsureVisible();
-                        return true;
-                    }
-                }
-
-                for ( int i = 0; i < node.Nodes.Count; i++ )
-                    if ( SelectNode( node.Nodes[ i ], step ) )
-                        return true;
-            }
-            else {
+            // Backwards, the children come before the node itself; forwards, after it.
+            if ( step < 0 ) {
                 for ( int i = node.Nodes.Count - 1; i >= 0; i-- )
                     if ( SelectNode( node.Nodes[ i ], step ) )
                         return true;
-                Value value = (Value) node.Tag;
+            }
+
+            Value value = (Value) node.Tag;
+            if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
+                treeView.SelectedNode = node;
+                node.EnsureVisible();
+                return true;
+            }
+
+            // A compact single-child node has no tree child of its own, so its hidden child
+            // value is checked here.
+            if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
+                value = (Value) ((ValueList) (Token) value)[0];
                 if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
                     treeView.SelectedNode = node;
                     node.EnsureVisible();
                     return true;
                 }
+            }
 
-                // The hidden child value of a compact single-child node is checked here too.
-                if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                    value = (Value) ((ValueList) (Token) value)[0];
-                    if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
-                        treeView.SelectedNode = node;
-                        node.EnsureVisible();
+            if ( step > 0 ) {
+                for ( int i = 0; i < node.Nodes.Count; i++ )
+                    if ( SelectNode( node.Nodes[ i ], step ) )
                         return true;
-                    }
-                }
             }
 
             return false;
