@@ -218,7 +218,7 @@ namespace GALDARA.MSTS.Archibald
 
             // The progress maximum counts every nested list. AddChildren steps once per list it
             // meets.
-            StartStatusBar( CountChildrenNodes( (ValueList) tokenFile ) );
+            StartStatusBar( CountChildrenNodes( tokenFile ) );
 
             treeView.Nodes.Clear();
 
@@ -297,7 +297,7 @@ namespace GALDARA.MSTS.Archibald
                 // A compact node shows its single child's value, so that child's flag decides the
                 // colour.
                 if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                    value = (Value) ((ValueList) (Token) value)[0];
+                    value = (Value) ((ValueList) value)[0];
 				    if ( value.Flag ) {
 					    node.ForeColor = Color.Green;
 					    return;
@@ -321,7 +321,7 @@ namespace GALDARA.MSTS.Archibald
 			}
 
 			if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                value = (Value) ((ValueList) (Token) value)[0];
+                value = (Value) ((ValueList) value)[0];
                 if ( value.Status != TokenStatus.OK ) {
 					node.ForeColor = Color.Red;
 					return;
@@ -360,7 +360,7 @@ namespace GALDARA.MSTS.Archibald
             // A compact single-child node has no tree child of its own, so its hidden child
             // value is checked here.
             if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                value = (Value) ((ValueList) (Token) value)[0];
+                value = (Value) ((ValueList) value)[0];
                 if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
                     treeView.SelectedNode = node;
                     node.EnsureVisible();
@@ -523,7 +523,6 @@ namespace GALDARA.MSTS.Archibald
         private void EditCopy()
         {
             if ( ActiveControl is TreeView && treeView.SelectedNode != null ) {
-                TreeView treeView = (TreeView) ActiveControl;
                 TreeNode node = treeView.SelectedNode;
                 // A copy is stored so that later edits to the tree do not change the clipboard
                 // value.
@@ -540,7 +539,6 @@ namespace GALDARA.MSTS.Archibald
         private void EditCut()
         {
             if ( ActiveControl is TreeView && treeView.SelectedNode != null ) {
-                TreeView treeView = (TreeView) ActiveControl;
                 TreeNode node = treeView.SelectedNode;
                 TreeNode parent = node.Parent;
                 if ( parent == null ) {
@@ -568,7 +566,6 @@ namespace GALDARA.MSTS.Archibald
         private void EditDelete()
         {
             if ( ActiveControl is TreeView && treeView.SelectedNode != null ) {
-                TreeView treeView = (TreeView) ActiveControl;
                 TreeNode node = treeView.SelectedNode;
                 TreeNode parent = node.Parent;
                 if ( parent == null ) {
@@ -588,8 +585,7 @@ namespace GALDARA.MSTS.Archibald
                 // 2 and length 3 becomes "abf" with the caret at 2.
                 int pos = tb.SelectionStart;
                 int length = tb.SelectionLength == 0 && pos < tb.Text.Length ? 1 : tb.SelectionLength;
-                string save = tb.Text.Substring( 0, pos ) + tb.Text.Substring( pos + length );
-                tb.Text = save;
+                tb.Text = tb.Text.Substring( 0, pos ) + tb.Text.Substring( pos + length );
                 tb.SelectionStart = pos;
             }
         }
@@ -600,7 +596,6 @@ namespace GALDARA.MSTS.Archibald
         private void EditPaste()
         {
             if ( ActiveControl is TreeView && xvalue != null && treeView.SelectedNode != null ) {
-                TreeView treeView = (TreeView) ActiveControl;
                 // Copied again on each paste, so repeated pastes insert independent values.
                 Value val = xvalue.Copy();
                 TreeNode parent = treeView.SelectedNode.Parent;
@@ -1451,7 +1446,7 @@ namespace GALDARA.MSTS.Archibald
                 statusBar.Text = value.Status.ToString();
             }
             else if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                value = (Value) ((ValueList) (Token) value)[0];
+                value = (Value) ((ValueList) value)[0];
                 if ( value.Status != TokenStatus.OK ) {
                     statusBar.Text = value.Status.ToString();
                 }
@@ -1519,7 +1514,7 @@ namespace GALDARA.MSTS.Archibald
                 }
 
                 if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                    value = (Value) ((ValueList) (Token) value)[0];
+                    value = (Value) ((ValueList) value)[0];
                     if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
                         treeView.SelectedNode = node;
                         node.EnsureVisible();
@@ -1564,7 +1559,7 @@ namespace GALDARA.MSTS.Archibald
                 }
 
                 if ( menuCompactTree.Checked && value is SingleToken && ((Token) value).Count == 1 ) {
-                    value = (Value) ((ValueList) (Token) value)[0];
+                    value = (Value) ((ValueList) value)[0];
                     if ( searching && value.Flag || ! searching && value.Status != TokenStatus.OK ) {
                         treeView.SelectedNode = node;
                         node.EnsureVisible();
