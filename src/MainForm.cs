@@ -28,7 +28,7 @@ namespace GALDARA.MSTS.Archibald
         private System.Windows.Forms.MenuItem menuCopy;
         private System.Windows.Forms.MenuItem menuPaste;
         private System.Windows.Forms.MenuItem menuDelete;
-        private System.Windows.Forms.MenuItem menuItem1;
+        private System.Windows.Forms.MenuItem menuQuit;
         private System.Windows.Forms.MenuItem menuMove;
         private System.Windows.Forms.MenuItem menuUp;
         private System.Windows.Forms.MenuItem menuDown;
@@ -39,9 +39,9 @@ namespace GALDARA.MSTS.Archibald
         private System.Windows.Forms.MenuItem menuPreviousError;
         private System.Windows.Forms.MenuItem menuNextError;
         private System.Windows.Forms.MenuItem menuLastError;
-        private System.Windows.Forms.MenuItem menuItem99;
+        private System.Windows.Forms.MenuItem menuSep1;
         private System.Windows.Forms.MenuItem menuUndo;
-        private System.Windows.Forms.MenuItem menuItem2;
+        private System.Windows.Forms.MenuItem menuSep2;
         private System.Windows.Forms.MenuItem menuHelp;
         private System.Windows.Forms.MenuItem menuAbout;
         private System.Windows.Forms.MenuItem menuFind;
@@ -78,7 +78,7 @@ namespace GALDARA.MSTS.Archibald
         
         private TokenFile tokenFile;
         private string fileName;
-        private Value xvalue = null;
+        private Value clipboardValue = null;
 
         private bool started = false;
         private bool searching = false;
@@ -526,7 +526,7 @@ namespace GALDARA.MSTS.Archibald
                 TreeNode node = treeView.SelectedNode;
                 // A copy is stored so that later edits to the tree do not change the clipboard
                 // value.
-                xvalue = ((Value) node.Tag).Copy();
+                clipboardValue = ((Value) node.Tag).Copy();
             }
             else if ( ActiveControl is TextBox ) {
                 ((TextBox) ActiveControl).Copy();
@@ -553,7 +553,7 @@ namespace GALDARA.MSTS.Archibald
 
                 // The removed value itself becomes the clipboard value. It is no longer in the
                 // file, so no copy is needed.
-                xvalue = (Value) node.Tag;
+                clipboardValue = (Value) node.Tag;
             }
             else if ( ActiveControl is TextBox ) {
                 ((TextBox) ActiveControl).Cut();
@@ -595,9 +595,9 @@ namespace GALDARA.MSTS.Archibald
         /// </summary>
         private void EditPaste()
         {
-            if ( ActiveControl is TreeView && xvalue != null && treeView.SelectedNode != null ) {
+            if ( ActiveControl is TreeView && clipboardValue != null && treeView.SelectedNode != null ) {
                 // Copied again on each paste, so repeated pastes insert independent values.
-                Value val = xvalue.Copy();
+                Value val = clipboardValue.Copy();
                 TreeNode parent = treeView.SelectedNode.Parent;
 				// With the file root selected, the paste goes into the root itself. The root's
 				// Index is 0, so the value lands at the start of the file.
@@ -702,8 +702,8 @@ namespace GALDARA.MSTS.Archibald
 			this.toolBarSep3 = new System.Windows.Forms.ToolBarButton();
 			this.toolBarQuit = new System.Windows.Forms.ToolBarButton();
 			this.menuEdit = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.menuQuit = new System.Windows.Forms.MenuItem();
+			this.menuSep2 = new System.Windows.Forms.MenuItem();
 			this.panelText = new System.Windows.Forms.Panel();
 			this.textBoxValue = new System.Windows.Forms.TextBox();
 			this.saveFileDialog = new System.Windows.Forms.SaveFileDialog();
@@ -715,7 +715,7 @@ namespace GALDARA.MSTS.Archibald
 			this.menuPreviousError = new System.Windows.Forms.MenuItem();
 			this.statusBar = new System.Windows.Forms.StatusBar();
 			this.toolBarAbout = new System.Windows.Forms.ToolBarButton();
-			this.menuItem99 = new System.Windows.Forms.MenuItem();
+			this.menuSep1 = new System.Windows.Forms.MenuItem();
 			this.menuLastError = new System.Windows.Forms.MenuItem();
 			this.menuPaste = new System.Windows.Forms.MenuItem();
 			this.menuItem7 = new System.Windows.Forms.MenuItem();
@@ -869,21 +869,21 @@ namespace GALDARA.MSTS.Archibald
 																					 this.menuCopy,
 																					 this.menuPaste,
 																					 this.menuDelete,
-																					 this.menuItem2,
+																					 this.menuSep2,
 																					 this.menuFind});
 			this.menuEdit.Text = "&Edit";
 			// 
-			// menuItem1
+			// menuQuit
 			// 
-			this.menuItem1.Index = 5;
-			this.menuItem1.Shortcut = System.Windows.Forms.Shortcut.CtrlQ;
-			this.menuItem1.Text = "&Quit";
-			this.menuItem1.Click += new System.EventHandler(this.MenuQuitClick);
+			this.menuQuit.Index = 5;
+			this.menuQuit.Shortcut = System.Windows.Forms.Shortcut.CtrlQ;
+			this.menuQuit.Text = "&Quit";
+			this.menuQuit.Click += new System.EventHandler(this.MenuQuitClick);
 			// 
-			// menuItem2
+			// menuSep2
 			// 
-			this.menuItem2.Index = 5;
-			this.menuItem2.Text = "-";
+			this.menuSep2.Index = 5;
+			this.menuSep2.Text = "-";
 			// 
 			// panelText
 			// 
@@ -985,10 +985,10 @@ namespace GALDARA.MSTS.Archibald
 			this.toolBarAbout.Tag = "About";
 			this.toolBarAbout.ToolTipText = "About...";
 			// 
-			// menuItem99
+			// menuSep1
 			// 
-			this.menuItem99.Index = 4;
-			this.menuItem99.Text = "-";
+			this.menuSep1.Index = 4;
+			this.menuSep1.Text = "-";
 			// 
 			// menuLastError
 			// 
@@ -1223,8 +1223,8 @@ namespace GALDARA.MSTS.Archibald
 																					 this.menuSave,
 																					 this.menuRefresh,
 																					 this.menuRevert,
-																					 this.menuItem99,
-																					 this.menuItem1});
+																					 this.menuSep1,
+																					 this.menuQuit});
 			this.menuFile.Text = "&File";
 			// 
 			// menuRefresh

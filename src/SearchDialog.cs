@@ -80,34 +80,34 @@ namespace GALDARA.MSTS.Archibald;
 	      this.Text = "Find...";
 	      this.ResumeLayout(false);
     }
-    private void FindString(ValueList node)
+    private void FindString(ValueList list)
     {
-      foreach(Value token in node)
+      foreach(Value value in list)
       {
         // searchString is already upper-cased, so this match ignores case.
-        if (-1 < token.Name.ToUpper().IndexOf(searchString))
+        if (-1 < value.Name.ToUpper().IndexOf(searchString))
         {
           count++;
-          token.Flag=true;
+          value.Flag=true;
         }
-        else if (token is SimpleValue || token is CommentToken)
+        else if (value is SimpleValue || value is CommentToken)
         {
           // Only simple values and comments are also matched on their text; lists match by name
           // only.
-          if (-1 < token.ToString().ToUpper().IndexOf(searchString))
+          if (-1 < value.ToString().ToUpper().IndexOf(searchString))
           {
             count++;
-            token.Flag=true;
+            value.Flag=true;
           }
 					else
-            token.Flag=false;
+            value.Flag=false;
 				}
 				else
-          token.Flag=false;
+          value.Flag=false;
 
         // Recurse even after a match so every descendant's flag is reset.
-        if (token is ValueList)
-					FindString((ValueList)token);
+        if (value is ValueList)
+					FindString((ValueList)value);
       }
     }
     private void FindClick(object sender, System.EventArgs e)

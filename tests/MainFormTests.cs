@@ -423,7 +423,7 @@ Tr_RouteFile (
         public void QuitClosesTheWindow()
         {
             Start( Write( dir, "a.w", World ) );
-            Click( "menuItem1" );
+            Click( "menuQuit" );
             Assert.True( form.IsDisposed );
         }
     }
