@@ -40,6 +40,7 @@ namespace GALDARA.MSTS.Tokens
     internal static class Schema
     {
         private static readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>( StringComparer.OrdinalIgnoreCase );
+        private static readonly Dictionary<int, Entry> comments = new Dictionary<int, Entry>();
         internal static readonly Entry Top;
 
         static Schema()
@@ -73,6 +74,9 @@ namespace GALDARA.MSTS.Tokens
                         entry.Children = layout;
                     }
                     entries[ words[ 0 ] ] = entry;
+                    if ( entry.Kind == "comment" ) {
+                        comments[ entry.Id ] = entry;
+                    }
                 }
             }
             Top = entries[ "*" ];
@@ -91,10 +95,17 @@ namespace GALDARA.MSTS.Tokens
             if ( parent == null || Array.FindIndex( parent.Children, child => string.Equals( child, name, StringComparison.OrdinalIgnoreCase ) ) < 0 ) {
                 return null;
             }
-            if ( entries.TryGetValue( parent.Name + "/" + name, out entry ) ) {
-                return entry;
-            }
-            return entries[ name ];
+            return Child( parent, name );
+        }
+
+        /// <summary>
+        /// The entry of a child that the parent lists: its own entry under the parent, if it
+        /// has one, else the shared one.
+        /// </summary>
+        private static Entry Child( Entry parent, string name )
+        {
+            Entry entry;
+            return entries.TryGetValue( parent.Name + "/" + name, out entry ) ? entry : entries[ name ];
         }
 
         /// <summary>
@@ -102,13 +113,12 @@ namespace GALDARA.MSTS.Tokens
         /// </summary>
         internal static Entry Find( Entry parent, int id )
         {
-            foreach ( Entry entry in entries.Values ) {
-                if ( entry.Id == id && entry.Kind == "comment" ) {
-                    return entry;
-                }
+            Entry entry;
+            if ( comments.TryGetValue( id, out entry ) ) {
+                return entry;
             }
             foreach ( string name in parent.Children ) {
-                Entry entry = Find( parent, name );
+                entry = Child( parent, name );
                 if ( entry.Id == id ) {
                     return entry;
                 }
